@@ -93,7 +93,7 @@ public class CharacterCustomization : MonoBehaviour
 
 public class MushroomZombie : MonoBehaviourPun
 {
-    public enum State { Sleeping, Chasing, Dead }
+    public enum State { Chasing, Dead }
 
     public State _currentState;
     public Texture zombieEyeTexture;
@@ -181,7 +181,7 @@ public static class ItemDatabase
 }
 
 [Flags]
-public enum SpawnPool { None = 0, Luggage = 1, LuggageBig = 2, LuggageAncient = 4 }
+public enum SpawnPool { None = 0, Luggage = 1, LuggageAncient = 4 }
 
 public class LootData : MonoBehaviour
 {
