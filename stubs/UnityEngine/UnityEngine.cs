@@ -330,10 +330,10 @@ namespace UnityEngine
             PendingDestroy.Clear();
         }
 
-        /// <summary>Runs frames of the given length until that much engine time has passed.</summary>
-        public static void Run(double seconds, float frameSeconds = 0.25f)
+        /// <summary>Runs frames until that much engine time has passed.</summary>
+        public static void Run(double seconds)
         {
-            for (double end = Now + seconds; Now < end;) Step(frameSeconds);
+            for (double end = Now + seconds; Now < end;) Step();
         }
 
         internal static void StartRoutine(MonoBehaviour owner, IEnumerator body)
