@@ -26,8 +26,7 @@ public class StatueTests
         look.playerHats[0].gameObject.SetActive(false);
         look.playerHats[1].gameObject.SetActive(true);
         character.GetBodypart(BodypartType.Head).transform.SetPositionAndRotation(new Vector3(4, 5, 6), new Quaternion(0, 1, 0, 0));
-        var pose = character.GetComponentsInChildren<Bodypart>().ToDictionary(part => part.partType, part => part.transform.rotation);
-        var places = character.GetComponentsInChildren<Bodypart>().ToDictionary(part => part.partType, part => part.transform.position);
+        var pose = character.GetComponentsInChildren<Bodypart>().ToDictionary(part => part.partType, part => (part.transform.position, part.transform.rotation));
 
         Prefabs.Dagger(Host.NewViewId()).GetComponent<RitualDaggerFeedBehavior>().FeederAction(Prefabs.Player(Host.NewViewId()), character);
         Engine.Step();
@@ -49,8 +48,7 @@ public class StatueTests
         Assert.True(statueLook.hatTransform.gameObject.activeSelf);
         foreach (Bodypart part in statue.GetComponentsInChildren<Bodypart>(true))
         {
-            Assert.Equal(places[part.partType], part.transform.position);
-            Assert.Equal(pose[part.partType], part.transform.rotation);
+            Assert.Equal(pose[part.partType], (part.transform.position, part.transform.rotation));
         }
         Assert.Same(character, SpawnedFrom(statue));
         Assert.True(statue.daggerTransform.gameObject.activeSelf);
