@@ -1,10 +1,11 @@
 using System;
 using BepInEx;
 using Photon.Pun;
-using Photon.Realtime;
 using HarmonyLib;
 using Peak;
 using UnityEngine;
+
+namespace ZombieDagger.Version114;
 
 [HarmonyPatch(typeof(PetrifiedScout), "RPC_SpawnPetrifiedScout")]
 public static class PetrifiedScoutZombiePosePatch

@@ -8,6 +8,8 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 
+namespace ZombieDagger.Version114;
+
 [BepInPlugin("com.mivaro.peak.zombiedagger", "Ritual Dagger: Zombie Sacrifice", "1.1.5")]
 public class ZombieDaggerPlugin : BaseUnityPlugin
 {

@@ -6,6 +6,8 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 
+namespace ZombieDagger.Version114;
+
 [HarmonyPatch(typeof(LootData), "PopulateLootData")]
 public static class RitualDaggerPoolDebugPatch
 {
@@ -260,7 +262,7 @@ public class ZombieSacrificeNetwork : MonoBehaviour
     public static void ClearStaleStateForNewZombie(MushroomZombie target)
     {
         if (target == null || target.photonView == null) return;
-        if (target._currentState == MushroomZombie.State.die) return;
+        if (target._currentState == MushroomZombie.State.Dead) return;
 
         int id = target.photonView.ViewID;
         bool hadMarker = DaggerSacrificeIds.Remove(id);
@@ -328,7 +330,7 @@ public class ZombieSacrificeNetwork : MonoBehaviour
         int id = target.photonView.ViewID;
         if (Processing.Contains(id) || DaggerSacrificeIds.Contains(id)) return;
         if (!target.photonView.IsMine) { Debug.LogWarning("[ZombieDaggerMod] Host does not own zombie. ID=" + id); return; }
-        if (target._currentState == MushroomZombie.State.die) return;
+        if (target._currentState == MushroomZombie.State.Dead) return;
 
         ZombieSacrificeNetwork handler = target.GetComponent<ZombieSacrificeNetwork>();
         MethodInfo die = AccessTools.Method(typeof(MushroomZombie), "Die");
@@ -381,7 +383,7 @@ public static class ZombieDestroyPatch
         int id = __instance.photonView.ViewID;
 
         if (!ZombieSacrificeNetwork.WasKilledByDagger(id)) return true;
-        if (!PhotonNetwork.IsMasterClient || !__instance.photonView.IsMine || __instance._currentState != MushroomZombie.State.die) return true;
+        if (!PhotonNetwork.IsMasterClient || !__instance.photonView.IsMine || __instance._currentState != MushroomZombie.State.Dead) return true;
         if (!StatueCreated.Add(id)) return true;
 
         try

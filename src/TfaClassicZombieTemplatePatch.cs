@@ -1,6 +1,8 @@
 using HarmonyLib;
 using UnityEngine;
 
+namespace ZombieDagger.Version114;
+
 [HarmonyPatch]
 internal static class TfaClassicZombieTemplatePatch
 {

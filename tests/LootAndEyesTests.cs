@@ -1,4 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using UnityEngine;
 using Xunit;
 
@@ -27,6 +33,18 @@ public class LootAndEyesTests
         Assert.Equal(new Dictionary<ushort, int> { [173] = 15 }, LootData.AllSpawnWeightData[SpawnPool.LuggageAncient]);
         Assert.False(loot.banInSolo);
         Assert.Equal(SpawnPool.Luggage | SpawnPool.LuggageAncient, loot.spawnLocations);
+    }
+
+    private static string SourceFolder([CallerFilePath] string testFile = "") => Path.Combine(Path.GetDirectoryName(testFile), "..", "src");
+
+    [Fact]
+    public void BothSourceVersionsOfTheLootPatchCompileTogether()
+    {
+        var trees = Directory.GetFiles(SourceFolder(), "*.cs").Select(file => CSharpSyntaxTree.ParseText(File.ReadAllText(file), path: file));
+        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
+            .Select(assembly => MetadataReference.CreateFromFile(assembly));
+        var compilation = CSharpCompilation.Create("BothVersions", trees, references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
+        Assert.Empty(compilation.GetDiagnostics().Where(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error));
     }
 
     [Fact]

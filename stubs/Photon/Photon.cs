@@ -1,7 +1,8 @@
 /*
  * Stand-in for the network library's Photon.Pun, which cannot be had here. This client is alone in
- * its room: an RPC sent to All or AllViaServer reaches this client at once, where it calls each
- * [PunRPC] method of that name on the components of the view's object. The host sets each view's
+ * its room, so it is the master client there: an RPC sent to All, AllViaServer or MasterClient
+ * reaches this client at once, where it calls each [PunRPC] method of that name on the components
+ * of the view's object. The host sets each view's
  * ViewID and IsMine, and whether the client is in a room.
  */
 using System;
@@ -13,7 +14,7 @@ namespace Photon.Pun
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
 
-    public enum RpcTarget { All, AllViaServer }
+    public enum RpcTarget { All, AllViaServer, MasterClient }
 
     public class PhotonView : MonoBehaviour
     {
@@ -40,5 +41,6 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public static bool InRoom { get; set; }
+        public static bool IsMasterClient => InRoom;
     }
 }
