@@ -2,8 +2,8 @@
  * Stand-in for the network library's Photon.Pun, which cannot be had here. This client is alone in
  * its room, so it is the master client there: an RPC sent to All, AllViaServer or MasterClient
  * reaches this client at once, where it calls each [PunRPC] method of that name on the components
- * of the view's object. The host sets each view's
- * ViewID and IsMine, and whether the client is in a room.
+ * of the view's object. The host sets each view's ViewID and IsMine, and whether the client is in a
+ * room.
  */
 using System;
 using System.Reflection;
