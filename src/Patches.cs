@@ -319,8 +319,7 @@ internal static class TfaClassicZombieTemplatePatch
         private static void IsCrisisZombiePostfix(MushroomZombie zombie, ref bool __result)
         {
             if (zombie == null || zombie.photonView == null) return;
-            int photonViewID = zombie.photonView.ViewID;
-            if (!ZombieSacrificeNetwork.WasKilledByDagger(photonViewID)) return;
+            if (!ZombieSacrificeNetwork.WasKilledByDagger(zombie.photonView.ViewID)) return;
             __result = false;
         }
     }

@@ -302,9 +302,7 @@ public class ZombieSacrificeNetwork : MonoBehaviour
                     break;
                 }
 
-                int viewId = zombie.photonView.ViewID;
-
-                if (WasKilledByDagger(viewId))
+                if (WasKilledByDagger(zombie.photonView.ViewID))
                 {
                     break;
                 }
