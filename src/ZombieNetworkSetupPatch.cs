@@ -547,7 +547,7 @@ public static class PreventZombieSkeletonPatch
 /// inactive ones included, and disables all renderers under it. Because LateUpdate comes after
 /// Update, this undoes anything that turned them back on earlier in the same frame.
 /// </summary>
-public class ZombieStatueThirdEyeSuppressor : UnityEngine.MonoBehaviour
+public class ZombieStatueThirdEyeSuppressor : MonoBehaviour
 {
     private void LateUpdate()
     {
@@ -564,7 +564,7 @@ public class ZombieStatueThirdEyeSuppressor : UnityEngine.MonoBehaviour
                 r.thirdEye.SetActive(false);
 
             var renderers =
-                r.thirdEye.GetComponentsInChildren<UnityEngine.Renderer>(true);
+                r.thirdEye.GetComponentsInChildren<Renderer>(true);
 
             foreach (var renderer in renderers)
             {
