@@ -478,10 +478,10 @@ public static class ZombieDestroyPatch
 
         try
         {
-            var ch =
+            var character =
                 __instance.GetComponent<Character>();
 
-            if (ch == null)
+            if (character == null)
             {
                 // Removing the ID when the Character is missing, or after an exception, lets a
                 // later DestroyZombie call try again.
@@ -489,7 +489,7 @@ public static class ZombieDestroyPatch
                 return true;
             }
 
-            ch.SpawnStatue(true);
+            character.SpawnStatue(true);
 
             Debug.Log(
                 "[ZombieDaggerMod] Dagger statue spawned. ID=" + id
